@@ -336,7 +336,7 @@ namespace Modest.Executables.Mime
 
     internal static class AnalysisResultsExtensions
     {
-        public static object ToDynamic(this IAnalysisResults results)
+        public static string ToDynamic(this IAnalysisResults results)
         {
             var sb = new StringBuilder();
             results.WriteResults(new StringBuilderTextStream(sb));

@@ -180,6 +180,9 @@ namespace Modest.Executables.Mime
 				case "setComponentSettings.json.ajax":
 					result = Mime.Instance.SetComponentSettings((Guid)deserializer.GetValue("componentId", typeof(Guid)), (object[])JsonDeserializer.Deserialize(deserializer.GetString("settings")));
 					break;
+				case "validateComponentSettings.json.ajax":
+					result = Mime.Instance.ValidateComponentSettings((Guid)deserializer.GetValue("componentId", typeof(Guid)), (object[])JsonDeserializer.Deserialize(deserializer.GetString("settings")));
+					break;
 				case "validateComponentParameters.json.ajax":
 					result = Mime.Instance.ValidateComponentParameters((Guid)deserializer.GetValue("componentId", typeof(Guid)), (object[])JsonDeserializer.Deserialize(deserializer.GetString("parameters")));
 					break;

@@ -1,0 +1,7 @@
+namespace Modest
+{
+	public static class ApplicationStamp
+	{
+		public static string Version => VersionInfo.DisplayVersion;
+	}
+}
