@@ -24,7 +24,8 @@ namespace Modest.Modularity
 
 		/// <summary>
 		/// Loads the plug-in fileName from the folder that holds this library and registers one
-		/// instance of each of its components; a file that is not there is skipped.
+		/// instance of each of its components; a file that is not there, or loaded already, is
+		/// skipped.
 		/// </summary>
 		public void LoadPlugin(string fileName)
 		{
@@ -33,6 +34,8 @@ namespace Modest.Modularity
 				return;
 
 			var assembly = Assembly.LoadFrom(path);
+			if (plugins.Contains(assembly))
+				return;
 			plugins.Add(assembly);
 			foreach (var type in assembly.GetExportedTypes())
 			{

@@ -6,12 +6,11 @@ namespace Modest.Modularity
 {
 	/// <summary>
 	/// The status text and progress (0 to 1) of an operation that can be cancelled. Bind splits it
-	/// into weighted steps: a step's status becomes the whole operation's status, and the
-	/// operation's progress is the weighted sum of its steps' progress.
+	/// into weighted steps: the operation shows the status of its current step, and its progress
+	/// is the weighted sum of its steps' progress; a completed step counts as done.
 	/// </summary>
 	public sealed class OperationState
 	{
-		private readonly OperationState parent;
 		private OperationState[] steps = new OperationState[0];
 		private float[] weights = new float[0];
 		private string status;
@@ -24,25 +23,23 @@ namespace Modest.Modularity
 			UpdateIntervalMs = updateIntervalMs;
 		}
 
-		private OperationState(OperationState parent) : this(parent.CancellationToken, parent.UpdateIntervalMs)
-		{
-			this.parent = parent;
-		}
-
 		public CancellationToken CancellationToken { get; }
 
 		/// <summary>How often, in milliseconds, the operation should report its state.</summary>
 		public int UpdateIntervalMs { get; }
 
+		/// <summary>
+		/// The operation's own status or, while it has none, the status of its newest step that
+		/// is not completed.
+		/// </summary>
 		public string Status
 		{
-			get { return status; }
-			set
+			get
 			{
-				status = value;
-				if (parent != null)
-					parent.Status = value;
+				lock (this)
+					return status ?? steps.Where(step => !step.completed).Select(step => step.Status).LastOrDefault(text => !string.IsNullOrEmpty(text));
 			}
+			set { status = value; }
 		}
 
 		public float Progress
@@ -75,7 +72,7 @@ namespace Modest.Modularity
 			lock (this)
 			{
 				this.weights = weights;
-				steps = weights.Select(_ => new OperationState(this)).ToArray();
+				steps = weights.Select(_ => new OperationState(CancellationToken, UpdateIntervalMs)).ToArray();
 				return steps;
 			}
 		}
