@@ -89,13 +89,14 @@ namespace Mime.Tests
 				var engine = parameters.First(p => (string)p["settings"][0]["Name"] == "DecimalPlaces");
 				var settings = new JArray(new JObject { ["key"] = "DecimalPlaces", ["name"] = "Decimal places", ["type"] = new JObject { ["name"] = "Int32" }, ["value"] = "20" });
 				var expected = "Decimal places must be between 0 and 15.";
+				var before = (string)engine["settings"][0]["Value"];
 
 				Assert.Equal(expected, (string)mime.Ajax("validateComponentSettings.json.ajax", new { componentId = engine["id"], settings = settings.ToString() }).error);
 				Assert.Equal(expected, (string)mime.Ajax("setComponentSettings.json.ajax", new { componentId = engine["id"], settings = settings.ToString() }).error);
 				settings[0]["value"] = 2;
 				Assert.True((bool)mime.Ajax("validateComponentSettings.json.ajax", new { componentId = engine["id"], settings = settings.ToString() }).success);
 				parameters = (JArray)mime.Ajax("getToolchainSettings.ajax").parameters;
-				Assert.Equal("3", (string)parameters.First(p => (string)p["id"] == (string)engine["id"])["settings"][0]["Value"]);
+				Assert.Equal(before, (string)parameters.First(p => (string)p["id"] == (string)engine["id"])["settings"][0]["Value"]);
 			}
 		}
 	}

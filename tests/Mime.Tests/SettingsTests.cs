@@ -18,11 +18,54 @@ namespace Mime.Tests
 			using (var mime = new MimeConnection())
 			{
 				Assert.True((bool)mime.Ajax("getUIState.ajax").success);
+				Assert.Contains("var websocketAjax", (string)mime.Resources[0]["text"]);
+				Assert.Contains("ko.applyBindings(mime)", (string)mime.Resources.Last()["text"]);
+				Assert.Equal("text/css", (string)mime.Resources.First(r => ((string)r["text"]).Contains(".CodeMirror-cursor")) ["contentType"]);
 
 				var server = MimeConnection.Server;
 				MimeConnection.Send(mime.Socket, "{\"cmd\":\"ajax\",\"url\":\"onClosed.ajax\",\"data\":{}}");
 				Assert.True(server.WaitForExit(5000));
 				Assert.Null(MimeConnection.Receive(mime.Socket));
+			}
+		}
+
+		[Fact]
+		public void PanelsAreShownMovedAndClosed()
+		{
+			using (var mime = new MimeConnection())
+			{
+				var help = mime.Ajax("showHelp.ajax");
+				var id = (string)help.panelData.id;
+				Assert.Equal("Help", (string)help.panelData.type);
+				Assert.True((bool)mime.Ajax("showHelp.ajax").found);
+				var document = (string)mime.Ajax("createNewDocument.ajax", new { inputFormalismId = DocumentTests.FormalismId }).id;
+
+				var panels = ((JArray)mime.Ajax("getUIState.ajax").panels).Select(p => (string)p["id"]).ToList();
+				var helpIndex = panels.IndexOf(id);
+				Assert.Equal("Inconsistent panel position state.", (string)mime.Ajax("movePanel.ajax", new { panelId = id, oldIndex = helpIndex + 1, newIndex = 0 }).error);
+				Assert.Equal("Invalid destination index.", (string)mime.Ajax("movePanel.ajax", new { panelId = id, oldIndex = helpIndex, newIndex = panels.Count }).error);
+				Assert.True((bool)mime.Ajax("movePanel.ajax", new { panelId = document, oldIndex = panels.Count - 1, newIndex = 0 }).success);
+				Assert.True((bool)mime.Ajax("setActivePanel.ajax", new { panelId = id }).success);
+				Assert.True((bool)mime.Ajax("setPanelCutoffCount.ajax", new { panelCutoffCount = 3 }).success);
+
+				var state = mime.Ajax("getUIState.ajax");
+				Assert.Equal(document, (string)state.panels[0].id);
+				Assert.Equal(id, (string)state.activePanel);
+				Assert.Equal(3, (int)state.cutoff);
+				Assert.True((bool)mime.Ajax("closePanel.ajax", new { panelId = id }).success);
+				Assert.Equal("Invalid panel id.", (string)mime.Ajax("closePanel.ajax", new { panelId = id }).error);
+				Assert.Equal("Invalid panel id.", (string)mime.Ajax("setActivePanel.ajax", new { panelId = id }).error);
+			}
+		}
+
+		[Fact]
+		public void AboutShowsTheVersionAndTheLicence()
+		{
+			using (var mime = new MimeConnection())
+			{
+				Assert.Equal("2.2.2", (string)mime.Ajax("getToolsetVersion.ajax").version);
+				Assert.Contains("Jane Doe / Sample Institute", (string)mime.Ajax("getFileText.ajax", new { fileName = "License.txt" }).text);
+				Assert.Equal("Cannot access this file.", (string)mime.Ajax("getFileText.ajax", new { fileName = "Licenses/../mime.exe.config" }).error);
 			}
 		}
 
