@@ -3,6 +3,10 @@ $.hotkeys.options.filterInputAcceptingElements = false;
 $.hotkeys.options.filterTextInputs = false;
 ko.applyBindings(mime);
 
+websocketAjax('getGeneralSettings.ajax', {}, function (reply) {
+	mime.applySettings(reply.settings);
+});
+
 websocketAjax('getUIState.ajax', {}, function (state) {
 	mime.restorePanels(state);
 });

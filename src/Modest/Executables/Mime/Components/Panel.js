@@ -56,7 +56,9 @@
 	};
 
 	mime.restorePanels = function (state) {
-		mime.cutoff(state.cutoff > 0 ? state.cutoff : fittingTabs());
+		mime.cutoff(state.cutoff);
+		if (state.cutoff <= 0)
+			updateCutoff();
 		mime.panels(_.map(state.panels, create));
 		mime.activePanel(mime.findPanel(state.activePanel) || null);
 	};
@@ -65,11 +67,13 @@
 		return Math.max(1, Math.floor(($('#tabBar').width() - 80) / tabWidth));
 	}
 
-	$(window).on('resize', _.debounce(function () {
+	function updateCutoff() {
 		var cutoff = fittingTabs();
 		if (cutoff !== mime.cutoff()) {
 			mime.cutoff(cutoff);
 			websocketAjax('setPanelCutoffCount.ajax', { panelCutoffCount: cutoff });
 		}
-	}, 200));
+	}
+
+	$(window).on('resize', _.debounce(updateCutoff, 200));
 })();
