@@ -18,8 +18,11 @@ namespace Mime.Tests
 			using (var mime = new MimeConnection())
 			{
 				Assert.True((bool)mime.Ajax("getUIState.ajax").success);
+				Assert.Equal(48, mime.Resources.Count);
 				Assert.Contains("var websocketAjax", (string)mime.Resources[0]["text"]);
 				Assert.Contains("ko.applyBindings(mime)", (string)mime.Resources.Last()["text"]);
+				var columns = mime.Resources.Where(r => (string)r["parentType"] == "colgroup");
+				Assert.Equal(new[] { "optionsTableColumns", "componentParametersTableColumns" }, columns.Select(r => (string)r["parentElementId"]));
 				Assert.Equal("text/css", (string)mime.Resources.First(r => ((string)r["text"]).Contains(".CodeMirror-cursor")) ["contentType"]);
 
 				var server = MimeConnection.Server;
