@@ -63,9 +63,10 @@ namespace Modest.Language
 			if (!string.IsNullOrEmpty(analysisParameters.Properties))
 			{
 				var names = analysisParameters.Properties.Split(',').Select(name => name.Trim()).ToArray();
-				foreach (var unknown in names.Where(name => properties.All(p => p.Name != name)))
-					errorHandler.Add(new Error(string.Empty, "Unknown property \"" + unknown + "\".", Severity.Error, new DocumentLocation(model.OriginalDocument), Id));
-				if (names.Any(name => properties.All(p => p.Name != name)))
+				var unknown = names.Where(name => properties.All(p => p.Name != name)).ToArray();
+				foreach (var name in unknown)
+					errorHandler.Add(new Error(string.Empty, "Unknown property \"" + name + "\".", Severity.Error, new DocumentLocation(model.OriginalDocument), Id));
+				if (unknown.Length != 0)
 					return null;
 				properties = names.Select(name => properties.First(p => p.Name == name)).ToList();
 			}
@@ -114,7 +115,7 @@ namespace Modest.Language
 			Func<object, string> show = value => Convert.ToString(value, CultureInfo.InvariantCulture);
 			if (output == OutputFormat.Table)
 			{
-				writer.WriteLine(string.Join("\t", rows.Select(row => row.Item1.Keys).FirstOrDefault()?.Concat(propertyNames) ?? propertyNames));
+				writer.WriteLine(string.Join("\t", rows.Count == 0 ? propertyNames : rows[0].Item1.Keys.Concat(propertyNames)));
 				foreach (var row in rows)
 					writer.WriteLine(string.Join("\t", row.Item1.Values.Select(show).Concat(row.Item2.Select(v => v.ToString(format, CultureInfo.InvariantCulture)))));
 				return;

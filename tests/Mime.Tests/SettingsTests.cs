@@ -23,7 +23,7 @@ namespace Mime.Tests
 				Assert.Contains("ko.applyBindings(mime)", (string)mime.Resources.Last()["text"]);
 				var columns = mime.Resources.Where(r => (string)r["parentType"] == "colgroup");
 				Assert.Equal(new[] { "optionsTableColumns", "componentParametersTableColumns" }, columns.Select(r => (string)r["parentElementId"]));
-				Assert.Equal("text/css", (string)mime.Resources.First(r => ((string)r["text"]).Contains(".CodeMirror-cursor")) ["contentType"]);
+				Assert.Equal("text/css", (string)mime.Resources.First(r => ((string)r["text"]).Contains(".CodeMirror-cursor"))["contentType"]);
 
 				var server = MimeConnection.Server;
 				MimeConnection.Send(mime.Socket, "{\"cmd\":\"ajax\",\"url\":\"onClosed.ajax\",\"data\":{}}");

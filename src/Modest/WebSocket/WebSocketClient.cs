@@ -128,8 +128,7 @@ namespace Modest.WebSocket
 					}
 					if (opcode == OpPing)
 					{
-						lock (sendLock)
-							SendFrame(OpPong, payload, 0, payload.Length, true);
+						SendFrame(OpPong, payload, 0, payload.Length, true);
 						continue;
 					}
 					if (opcode == OpPong)
