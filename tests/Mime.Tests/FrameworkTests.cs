@@ -38,6 +38,8 @@ namespace Mime.Tests
 		[InlineData("N=1, p=x", "Invalid number \"x\" for experiment parameter \"p\".")]
 		[InlineData("N=1:3:0, p=2", "The step for experiment parameter \"N\" must be positive.")]
 		[InlineData("N=1.5, p=2", "Experiment parameter \"N\" takes whole numbers only.")]
+		[InlineData("N=3000000000, p=2", "Invalid number \"3000000000\" for experiment parameter \"N\".")]
+		[InlineData("N=4:1:1, p=2", "The range for experiment parameter \"N\" ends below its start.")]
 		public void AnExperimentErrorIsReported(string experiments, string message)
 		{
 			var errors = new ErrorList();

@@ -75,7 +75,8 @@ namespace Modest.Modularity
 			var numbers = new decimal[parts.Length];
 			for (var i = 0; i < parts.Length; ++i)
 			{
-				if (!decimal.TryParse(parts[i].Trim(), NumberStyles.Float, culture, out numbers[i]))
+				if (!decimal.TryParse(parts[i].Trim(), NumberStyles.Float, culture, out numbers[i]) ||
+					parameter.Type == typeof(int) && (numbers[i] < int.MinValue || numbers[i] > int.MaxValue))
 				{
 					error("Invalid number \"" + parts[i].Trim() + "\" for experiment parameter \"" + parameter.Name + "\".");
 					return null;
@@ -97,6 +98,11 @@ namespace Modest.Modularity
 			if (numbers[2] <= 0)
 			{
 				error("The step for experiment parameter \"" + parameter.Name + "\" must be positive.");
+				return null;
+			}
+			if (numbers[1] < numbers[0])
+			{
+				error("The range for experiment parameter \"" + parameter.Name + "\" ends below its start.");
 				return null;
 			}
 
