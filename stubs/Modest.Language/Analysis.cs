@@ -23,6 +23,8 @@ namespace Modest.Language
 		{
 			state.Status = "Reading the model...";
 			var model = Parser.Parse(document, ((InputSettings)parameters).TreatWarningsAsErrors, errorHandler, Id);
+			if (model != null)
+				state.Progress = 1.0f;
 			state.MarkCompleted();
 			return model;
 		}
@@ -77,7 +79,10 @@ namespace Modest.Language
 			for (var i = 0; i < list.Length; ++i)
 			{
 				if (state.CancellationToken.WaitHandle.WaitOne(analysisParameters.Delay) || state.CancellationToken.IsCancellationRequested)
+				{
+					state.MarkCompleted();
 					return null;
+				}
 
 				var values = ((Model)model).Constants.Where(c => c.Value != null).ToDictionary(c => c.Name, c => c.Value.Value);
 				foreach (var pair in list[i])

@@ -75,6 +75,7 @@ namespace Mime.Tests
 			{
 				var status = Run(mime, Panel(mime, text, experiments));
 				Assert.Equal("Failed", (string)status.state);
+				Assert.True((double)status.percentage < 1);
 				Assert.Equal(errors.Split('|'), ((JArray)status.messages).Select(m => (string)m["message"]));
 				Assert.All((JArray)status.messages, m => Assert.Equal("Error", (string)m["severity"]));
 			}
@@ -97,10 +98,17 @@ namespace Mime.Tests
 		{
 			using (var mime = new MimeConnection())
 			{
-				var panel = Panel(mime, Model, "N=1:3:1", 2000);
-				var status = Run(mime, panel, () => Assert.True((bool)mime.Ajax("stopAnalysis.ajax", new { panelId = panel["id"] }).success));
+				var panel = Panel(mime, Model, "N=1:3:1", 1000);
+				var status = Run(mime, panel, () =>
+				{
+					while ((string)mime.Ajax("getAnalysisStatus.ajax", new { panelId = panel["id"], timeout = 50 }).progress != "Experiment 1 of 3")
+					{
+					}
+					Assert.True((bool)mime.Ajax("stopAnalysis.ajax", new { panelId = panel["id"] }).success);
+				});
 				Assert.Equal("Stopped", (string)status.state);
 				Assert.Equal("Cancelled.", (string)status.progress);
+				Assert.True((double)status.percentage < 1);
 				Assert.Equal("Analysis stopped.", (string)status.messages.Last.message);
 				Assert.False((bool)mime.Ajax("createResultsPanel.ajax", new { analysisPanelId = panel["id"] }).produced);
 			}

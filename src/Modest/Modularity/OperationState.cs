@@ -7,7 +7,7 @@ namespace Modest.Modularity
 	/// <summary>
 	/// The status text and progress (0 to 1) of an operation that can be cancelled. Bind splits it
 	/// into weighted steps: the operation shows the status of its current step, and its progress
-	/// is the weighted sum of its steps' progress; a completed step counts as done.
+	/// is the weighted sum of its steps' progress; a completed step's status no longer shows.
 	/// </summary>
 	public sealed class OperationState
 	{
@@ -48,8 +48,6 @@ namespace Modest.Modularity
 			{
 				lock (this)
 				{
-					if (completed)
-						return 1.0f;
 					if (steps.Length == 0)
 						return progress;
 					return steps.Select((step, i) => step.Progress * weights[i]).Sum() / weights.Sum();
@@ -59,7 +57,8 @@ namespace Modest.Modularity
 		}
 
 		/// <summary>
-		/// Marks the operation as done, so that it counts as fully progressed in its parent.
+		/// Marks the operation as done, so that its status no longer shows in its parent; its
+		/// progress stays what it was set to.
 		/// </summary>
 		public void MarkCompleted()
 		{
