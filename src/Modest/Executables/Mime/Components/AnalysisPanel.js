@@ -16,6 +16,7 @@ mime.panelTypes.Analysis = function (data) {
 	var panel = this;
 	mime.Panel(panel, data, '', 'analysisPanelTemplate');
 	panel.title = mime.documentTitle('Analysis', data.documentId);
+	panel.documentOpen = ko.pureComputed(function () { return !!mime.findPanel(data.documentId); });
 	panel.toolchainId = ko.observable();
 	panel.parametersText = ko.observable();
 	panel.experiments = ko.observableArray();
@@ -63,6 +64,8 @@ mime.panelTypes.Analysis = function (data) {
 	panel.removeExperiment = function (item) { panel.experiments.remove(item); save(); };
 
 	function poll() {
+		if (panel.closed)
+			return;
 		websocketAjax('getAnalysisStatus.ajax', { panelId: panel.id, timeout: 300 }, function (status) {
 			panel.state(status.state);
 			panel.status(status.progress || '');
@@ -71,7 +74,7 @@ mime.panelTypes.Analysis = function (data) {
 			if (status.state === 'Running')
 				return poll();
 			panel.running(false);
-			if (status.state === 'Successful')
+			if (status.state === 'Successful' && !panel.closed)
 				websocketAjax('createResultsPanel.ajax', { analysisPanelId: panel.id }, function (results) {
 					if (results.produced)
 						mime.openPanel(results.panelData);

@@ -41,6 +41,8 @@
 	};
 
 	mime.closePanel = function (panel) {
+		// From here on a panel sends nothing more for itself.
+		panel.closed = true;
 		websocketAjax('closePanel.ajax', { panelId: panel.id }, function (reply) {
 			if (!reply.success)
 				return;
