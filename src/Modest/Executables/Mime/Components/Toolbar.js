@@ -1,7 +1,16 @@
 // The toolbar's buttons and their hotkeys; each opens its screen.
+// Analyse needs an input toolchain that reads the document's formalism.
+mime.analysableFormalisms = ko.observableArray();
+websocketAjax('getTextInputFormalisms.ajax', {}, function (reply) {
+	mime.analysableFormalisms(_.pluck(_.where(reply.formalisms, { toolchains: true }), 'id'));
+});
+
 mime.toolbar = {
 	documentActive: ko.pureComputed(function () {
 		return !!mime.activePanel() && mime.activePanel().type === 'TextDocument';
+	}),
+	analysable: ko.pureComputed(function () {
+		return mime.toolbar.documentActive() && _.contains(mime.analysableFormalisms(), mime.activePanel().inputFormalism);
 	}),
 	newDocument: function () { mime.newDocumentDialog.open(); },
 	openDocument: function () { mime.openDocumentDialog.open(); },
