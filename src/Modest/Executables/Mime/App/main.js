@@ -12,7 +12,7 @@ let mainWindow = null;
 app.on('window-all-closed', () => app.quit());
 
 app.on('ready', () => {
-	mainWindow = new BrowserWindow({ width: 1200, height: 800, title: 'mime' });
+	mainWindow = new BrowserWindow({ width: 1200, height: 800, title: 'mime', webPreferences: { nodeIntegration: false } });
 	mainWindow.loadURL('file://' + __dirname + '/index.html?port=' + portArgument.substring('--port='.length));
 	mainWindow.on('closed', () => { mainWindow = null; });
 });
