@@ -33,23 +33,12 @@ namespace Modest.WebSocket
 		public event EventHandler<WebSocketClientEventArgs> Disconnected;
 
 		/// <summary>
-		/// Sends a text message, split into frames of at most maximumFrameLength bytes (0: one frame).
+		/// Sends a text message in one frame; maximumFrameLength is not used.
 		/// </summary>
 		public void SendMessage(string message, int maximumFrameLength)
 		{
 			var bytes = Encoding.UTF8.GetBytes(message);
-			var frameLength = maximumFrameLength > 0 ? maximumFrameLength : Math.Max(bytes.Length, 1);
-			lock (sendLock)
-			{
-				var offset = 0;
-				do
-				{
-					var count = Math.Min(frameLength, bytes.Length - offset);
-					SendFrame(offset == 0 ? OpText : OpContinuation, bytes, offset, count, offset + count == bytes.Length);
-					offset += count;
-				}
-				while (offset < bytes.Length);
-			}
+			SendFrame(OpText, bytes, 0, bytes.Length, true);
 		}
 
 		public void Dispose()
