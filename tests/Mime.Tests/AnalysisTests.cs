@@ -12,6 +12,8 @@ namespace Mime.Tests
 	{
 		private const string Model = "// a model\nconst int N;\nconst real p = 0.5; /* half */\nproperty Q = p * N + 1;\nproperty R = -(N - 1) / 2;\n";
 
+		private const string Digits = "9999999999999999999999999999999999999999";
+
 		/// <summary>Opens a document and its analysis panel, and sets the panel's parameters and experiments as the window does.</summary>
 		private static JObject Panel(MimeConnection mime, string text, string experiments, int delay = 0, string properties = "")
 		{
@@ -69,6 +71,7 @@ namespace Mime.Tests
 		[InlineData("const int N;\nproperty Q = N +;", "N=1", "Line 2, column 17: Syntax error: expected a name but found \";\".")]
 		[InlineData("const int N = 1.5;\nproperty Q = N * M;\nproperty Q = 1;", "", "Line 1, column 15: The int constant \"N\" cannot take the value 1.5.|Line 2, column 18: Unknown constant \"M\".|Line 3, column 10: \"Q\" is declared twice.")]
 		[InlineData(Model, "N=1, M=2", "Unknown experiment parameter \"M\".")]
+		[InlineData("property Q = " + Digits + Digits + Digits + Digits + Digits + Digits + Digits + Digits + ";", "", "Value was either too large or too small for a Double.")]
 		public void AnalysisOfAWrongModelOrExperimentFails(string text, string experiments, string errors)
 		{
 			using (var mime = new MimeConnection())

@@ -208,6 +208,12 @@ namespace Modest.Executables.Mime
                     analysisState = AnalysisState.Successful;
                 }
             }
+            catch (Exception ex)
+            {
+                // A toolchain that throws fails the run with its message instead of ending mime.
+                analysisErrors.Add(new Error(string.Empty, ex.Message, Severity.Error,
+                    new DocumentLocation(document), analysisToolchain.Id));
+            }
             finally
             {
                 // Protect state variables
