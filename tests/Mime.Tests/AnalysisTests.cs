@@ -107,6 +107,7 @@ namespace Mime.Tests
 					while ((string)mime.Ajax("getAnalysisStatus.ajax", new { panelId = panel["id"], timeout = 50 }).progress != "Experiment 1 of 3")
 					{
 					}
+					Assert.False((bool)mime.Ajax("createResultsPanel.ajax", new { analysisPanelId = panel["id"] }).produced);
 					Assert.True((bool)mime.Ajax("stopAnalysis.ajax", new { panelId = panel["id"] }).success);
 				});
 				Assert.Equal("Stopped", (string)status.state);

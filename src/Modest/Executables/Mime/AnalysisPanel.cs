@@ -257,12 +257,13 @@ namespace Modest.Executables.Mime
         public IAnalysisResults GetResults()
         {
             // Results and errors can be handed out only once. After this call GetStatus reports no
-            // messages until the next Start.
+            // messages until the next Start; a run still under way keeps its errors.
             lock (analysisLock)
             {
                 var results = analysisResults;
                 analysisResults = null;
-                analysisErrors = null;
+                if (analysisThread == null)
+                    analysisErrors = null;
                 return results;
             }
         }
