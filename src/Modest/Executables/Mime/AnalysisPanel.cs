@@ -131,7 +131,9 @@ namespace Modest.Executables.Mime
                 analysisProgress = new OperationState(analysisCancellation.Token, 500);
                 analysisErrors = new ProgressErrorHandler();
                 analysisResults = null;
-                analysisState = AnalysisState.Running;
+                // Failed until the thread starts, so that a Start that throws below leaves no run
+                // that reports Running.
+                analysisState = AnalysisState.Failed;
 
                 // Get and validate parameters; checking for errors at this point is required to avoid
                 // deadlocks in callers that try to query the status of the thread before a parameter
@@ -154,6 +156,7 @@ namespace Modest.Executables.Mime
                 // The thread gets the parameters, toolchain and document captured here, so changes
                 // made through UpdateState after Start do not reach a running analysis. It does
                 // read experimentStrings from the field, though.
+                analysisState = AnalysisState.Running;
                 analysisThread = new Thread(() => AnalysisThread(inputToolchain, inputParameters, analysisToolchain, analysisParameters, document));
                 analysisThread.Start();
             }
@@ -284,6 +287,9 @@ namespace Modest.Executables.Mime
             System.Threading.Thread.Sleep(timeout);
             lock (analysisLock)
             {
+                // A panel that has not run an analysis since it was made or restored has none.
+                if (analysisProgress == null)
+                    return new { active = false };
                 return new
                 {
                     active = true,
