@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using Modest.Executables.Mime;
+using Modest.Modularity;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -34,6 +36,7 @@ namespace Mime.Tests
 				Assert.Contains("CodeMirror.defineMode(\"" + (string)mode.modeKey + "\"", (string)mode.mode);
 				Assert.Contains(@"if(stream.match(/\b(property)\b/, true, false)) return ""keyword"";", (string)mode.mode);
 				Assert.Contains(@"if(stream.match(/\*\//, true, false)) { state.mode = 0; return ""comment""; }", (string)mode.mode);
+				Assert.Contains(@"if(stream.match(/(\.x)\b/", SyntaxHighlighting.GetSyntaxHighlightingMode("m", new[] { new SyntaxSpan { StartRegex = ".x", IsWord = true } }));
 			}
 		}
 

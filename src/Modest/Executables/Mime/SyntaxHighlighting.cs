@@ -91,10 +91,10 @@ namespace Modest.Executables.Mime
 				// Word boundaries are added only at ends that are word characters; a word starting
 				// with a symbol would never match after \b.
 				if (Regex.Match(regex[0].ToString(), @"\w").Success)
-					sb.Append(@"\b(");
-				sb.Append(Regex.Escape(regex).Replace("/", @"\/"));
+					sb.Append(@"\b");
+				sb.Append("(").Append(Regex.Escape(regex).Replace("/", @"\/")).Append(")");
 				if (Regex.Match(regex[regex.Length - 1].ToString(), @"\w").Success)
-					sb.Append(@")\b");
+					sb.Append(@"\b");
 			}
 			else
 			{
