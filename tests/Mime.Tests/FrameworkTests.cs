@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.WebSockets;
 using System.Threading;
 using Modest;
+using Modest.Executables.Mime;
 using Modest.Modularity;
 using Modest.WebSocket;
 using Xunit;
@@ -66,6 +67,50 @@ namespace Mime.Tests
 			panels.Add("d", 4);
 			Assert.Equal(new[] { "c", "b", "d" }, panels.Keys);
 			Assert.Equal(-1, panels.IndexOf("a"));
+		}
+
+		public sealed class AjaxTarget
+		{
+			public int Count(string[] items)
+			{
+				return items.Length;
+			}
+
+			public string Echo(string text)
+			{
+				return text;
+			}
+
+			public string Fail()
+			{
+				throw new InvalidOperationException("Broken.");
+			}
+		}
+
+		[Fact]
+		public void WebServerAnswersEveryAjaxRequest()
+		{
+			var server = new WebServer(new AjaxTarget());
+			server.Start();
+			try
+			{
+				using (var client = new WebClient())
+				{
+					Func<string, string, string> post = (url, body) =>
+					{
+						client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+						return client.UploadString(server.DefaultUrl + url, body);
+					};
+					Assert.Equal("\"b\"", post("echo.ajax", "text=a&text=b"));
+					Assert.Equal("2", post("count.ajax", "items=a&items[]=b&items[]=c"));
+					Assert.Contains("Ajax error: Broken.", post("fail.ajax", ""));
+					Assert.Equal("\"c\"", post("echo.ajax", "text=c"));
+				}
+			}
+			finally
+			{
+				server.Stop();
+			}
 		}
 
 		private static ClientWebSocket EchoClient(int maximumMessageLength)

@@ -168,13 +168,13 @@ namespace Modest.Executables.Mime
 					if (jsonParameters && value.Length > 0 && (value[0] == '{' || value[0] == '['))
 					{
 						// parse generic object of arbitrary depth
-						parameters.Add(name, value.Deserialize());
+						parameters[name] = value.Deserialize();
 					}
 					else if (name.EndsWith("[]"))
 					{
 						// array handling
 						name = name.Substring(0, name.Length - 2);
-						if (parameters.ContainsKey(name))
+						if (parameters.ContainsKey(name) && parameters[name] is LinkedList<string>)
 						{
 							((LinkedList<string>)parameters[name]).AddLast(value);
 						}
@@ -182,7 +182,7 @@ namespace Modest.Executables.Mime
 						{
 							var list = new LinkedList<string>();
 							list.AddLast(value);
-							parameters.Add(name, list);
+							parameters[name] = list;
 						}
 					}
 					else if (name[name.Length - 1] == ']' && name.Contains('['))
@@ -190,7 +190,7 @@ namespace Modest.Executables.Mime
 						// array dictionary handling (e.g. myArray[id])
 						var fieldName = name.Substring(name.LastIndexOf('[') + 1, name.Length - name.LastIndexOf('[') - 2);
 						name = name.Substring(0, name.LastIndexOf('['));
-						if (parameters.ContainsKey(name))
+						if (parameters.ContainsKey(name) && parameters[name] is IDictionary<string, object>)
 						{
 							((IDictionary<string, object>)parameters[name])[fieldName] = value;
 						}
@@ -198,13 +198,13 @@ namespace Modest.Executables.Mime
 						{
 							var dictionary = new ExpandoObject();
 							((IDictionary<string, object>)dictionary)[fieldName] = value;
-							parameters.Add(name, dictionary);
+							parameters[name] = dictionary;
 						}
 					}
 					else
 					{
-						// regular handling
-						parameters.Add(name, value);
+						// regular handling; a repeated field keeps its last value
+						parameters[name] = value;
 					}
 				}
 			}
@@ -287,6 +287,11 @@ namespace Modest.Executables.Mime
 			catch (NotImplementedException)
 			{
 				ServeJSON(response, new { success = false, message = "Ajax error: Method is not implemented." });
+				return;
+			}
+			catch (Exception ex)
+			{
+				ServeJSON(response, new { success = false, message = "Ajax error: " + ex.Message });
 				return;
 			}
 			if (result is byte[])
