@@ -97,7 +97,7 @@ namespace Modest.Executables.Mime
 					states.Add(v);
 				}
 
-				return Pair.Create<object, object>(obj == null ? null : (object)(int)obj, new { Type = prefix + "Enum", States = states.ToArray() });
+				return Pair.Create<object, object>(obj == null ? null : (object)Convert.ToUInt64(obj), new { Type = prefix + "Enum", States = states.ToArray() });
 			}
 
 			// fallback, string
