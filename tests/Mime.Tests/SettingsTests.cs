@@ -1,4 +1,10 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Modest.Executables.Mime;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -29,6 +35,45 @@ namespace Mime.Tests
 				MimeConnection.Send(mime.Socket, "{\"cmd\":\"ajax\",\"url\":\"onClosed.ajax\",\"data\":{}}");
 				Assert.True(server.WaitForExit(5000));
 				Assert.Null(MimeConnection.Receive(mime.Socket));
+			}
+		}
+
+		[Fact]
+		public async Task MimeStartsItsRuntimeOnTheAppFolderBesideItAndEndsWithTheWindow()
+		{
+			var folder = Path.Combine(MimeConnection.DataFolder, "mime start");
+			var data = Path.Combine(MimeConnection.DataFolder, "start data");
+			var runtime = Path.Combine(data, "Modest", "electron-0.36.0-linux64", "electron");
+			Directory.CreateDirectory(folder);
+			Directory.CreateDirectory(Path.GetDirectoryName(runtime));
+			foreach (var file in new[] { "mime.exe", "mime.exe.config", "Modest.dll", "ProgressDialogs.dll", "Newtonsoft.Json.dll" })
+				File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file));
+			// A throw-away runtime that records its arguments.
+			File.WriteAllText(runtime, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\n");
+			Process.Start("chmod", "+x \"" + runtime + "\"").WaitForExit();
+			var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "mime.exe") + "\"") { UseShellExecute = false };
+			start.EnvironmentVariables["XDG_DATA_HOME"] = data;
+			using (var mime = Process.Start(start))
+			using (var socket = new ClientWebSocket())
+			{
+				try
+				{
+					while (!File.Exists(runtime + ".args") || !File.ReadAllText(runtime + ".args").Contains("--port="))
+						Thread.Sleep(50);
+					var arguments = File.ReadAllLines(runtime + ".args");
+					Assert.Equal(Path.Combine(folder, "App"), arguments[0]);
+					await socket.ConnectAsync(new Uri("ws://127.0.0.1:" + arguments[1].Substring("--port=".Length) + "/"), CancellationToken.None);
+					MimeConnection.Send(socket, "{\"cmd\":\"ajax\",\"url\":\"onClosed.ajax\",\"data\":{}}");
+					while (MimeConnection.Receive(socket) != null)
+					{
+					}
+					Assert.True(mime.WaitForExit(10000));
+				}
+				finally
+				{
+					if (!mime.HasExited)
+						mime.Kill();
+				}
 			}
 		}
 

@@ -324,8 +324,8 @@ namespace Modest.Executables.Mime
 					var startInfoArgs = electron.Item2;
 
 					// The prefix already ends with a space on Mac and is empty elsewhere, so the
-					// App path follows directly.
-					startInfoArgs += Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "App") + " --port=" + ((SocketServer)websocket).LocalEndpoint.Port.ToString(CultureInfo.InvariantCulture);
+					// App path follows directly, quoted since it may hold spaces.
+					startInfoArgs += "\"" + Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "App") + "\" --port=" + ((SocketServer)websocket).LocalEndpoint.Port.ToString(CultureInfo.InvariantCulture);
 
 					try
 					{
