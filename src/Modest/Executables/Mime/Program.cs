@@ -137,8 +137,7 @@ namespace Modest.Executables.Mime
 			var electron = Path.Combine(folder, "electron-" + CurrentElectronVersion + "-" + platform);
 			var electronZip = Path.Combine(folder, "electron-" + CurrentElectronVersion + "-" + platform + ".zip");
 
-			// The presence of the folder alone counts as installed; a folder left behind by an
-			// extraction that failed partway is reused as is.
+			// The presence of the folder alone counts as installed; a failed install removes it.
 			if (!Directory.Exists(electron))
 			{
 				Directory.CreateDirectory(folder);
@@ -206,6 +205,8 @@ namespace Modest.Executables.Mime
 							unzip.BeginOutputReadLine();
 							unzip.BeginErrorReadLine();
 							unzip.WaitForExit();
+							if (unzip.ExitCode != 0)
+								throw new InvalidOperationException("unzip failed with exit code " + unzip.ExitCode.ToString(CultureInfo.InvariantCulture) + ".");
 						}
 					}
 					else
@@ -252,6 +253,13 @@ namespace Modest.Executables.Mime
 				catch (Exception err)
 				{
 					ShowError("Error downloading runtime environment.\n\nDiagnostic info:\n" + err.ToString());
+					try
+					{
+						Directory.Delete(electron, true);
+					}
+					catch
+					{
+					}
 					// Main treats null as "cannot start" and exits without launching anything.
 					return null;
 				}
