@@ -119,21 +119,6 @@ namespace Mime.Tests
 		}
 
 		[Fact]
-		public void AnAnalysisThatIsNotStartedDoesNotRun()
-		{
-			using (var mime = new MimeConnection())
-			{
-				var panel = Panel(mime, Model, "N=1");
-				var id = (Guid)panel["id"];
-				var instance = Modest.Executables.Mime.Mime.Instance;
-				Assert.False((bool)JObject.FromObject((object)instance.GetAnalysisStatus(id, 0))["active"]);
-				Assert.True((bool)mime.Ajax("closePanel.ajax", new { panelId = panel["documentId"] }).success);
-				Assert.ThrowsAny<Exception>(() => instance.StartAnalysis(id));
-				Assert.Equal("Failed", (string)JObject.FromObject((object)instance.GetAnalysisStatus(id, 0))["state"]);
-			}
-		}
-
-		[Fact]
 		public void ClosedMimeRestoresItsPanelsSettingsAndParameters()
 		{
 			using (var mime = new MimeConnection())

@@ -153,10 +153,10 @@ namespace Modest.Executables.Mime
                     .First();
                 var inputParameters = Mime.Instance.GetSettings(inputToolchain.Id);
 
+                analysisState = AnalysisState.Running;
                 // The thread gets the parameters, toolchain and document captured here, so changes
                 // made through UpdateState after Start do not reach a running analysis. It does
                 // read experimentStrings from the field, though.
-                analysisState = AnalysisState.Running;
                 analysisThread = new Thread(() => AnalysisThread(inputToolchain, inputParameters, analysisToolchain, analysisParameters, document));
                 analysisThread.Start();
             }
