@@ -81,13 +81,13 @@ namespace Modest.Executables.Mime
 
         public override void UpdateState(dynamic state)
         {
-            Guid dId;
-            Guid aId;
+            Guid stateDocumentId;
+            Guid stateToolchainId;
             // Rejects a state that belongs to another document, or one with an id that cannot be
             // parsed. This happens before anything is changed, so a rejected update leaves the
             // panel untouched.
-            if (!Guid.TryParse((string)state.documentId, out dId) || documentId != dId
-                || !Guid.TryParse((string)state.analysisToolchainId, out aId))
+            if (!Guid.TryParse((string)state.documentId, out stateDocumentId) || documentId != stateDocumentId
+                || !Guid.TryParse((string)state.analysisToolchainId, out stateToolchainId))
                 throw new InvalidOperationException();
 
             // Parameters are loaded into the configuration of the toolchain that is current now,
@@ -97,13 +97,13 @@ namespace Modest.Executables.Mime
             var newParameters = GetCurrentParameters();
             newParameters.LoadFromDynamic((object[])state.currentParameters);
 
-            if (analysisToolchainId != aId)
+            if (analysisToolchainId != stateToolchainId)
             {
-                analysisToolchainId = aId;
+                analysisToolchainId = stateToolchainId;
                 newParameters = GetCurrentParameters();
             }
             else
-                Mime.Instance.UpdateParameters(aId, newParameters);
+                Mime.Instance.UpdateParameters(stateToolchainId, newParameters);
             experimentStrings = Array.ConvertAll((object[])state.experimentStrings, obj => (string)obj);
         }
         
@@ -149,7 +149,7 @@ namespace Modest.Executables.Mime
                 // happens inside the lock, before any thread is started.
                 var inputToolchain = Components.Instance.AvailableComponents
                     .OfType<IInputToolchain>()
-                    .Where(iit => iit.InputFormalism == document.InputFormalism)
+                    .Where(toolchain => toolchain.InputFormalism == document.InputFormalism)
                     .First();
                 var inputParameters = Mime.Instance.GetSettings(inputToolchain.Id);
 

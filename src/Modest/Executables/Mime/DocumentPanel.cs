@@ -83,9 +83,9 @@ namespace Modest.Executables.Mime
                     inputs[i] = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text));
                 }
 
-                ITextInputFormalism format = (ITextInputFormalism)Components.Instance.GetRequired(this.deserializationInfo.InputFormalism);
+                ITextInputFormalism inputFormalism = (ITextInputFormalism)Components.Instance.GetRequired(this.deserializationInfo.InputFormalism);
                 InlineErrorHandler errorHandler = new InlineErrorHandler();
-                this.document = format.LoadDocument(inputs, this.fileNames, new OperationState(default(CancellationToken), 500), errorHandler);
+                this.document = inputFormalism.LoadDocument(inputs, this.fileNames, new OperationState(default(CancellationToken), 500), errorHandler);
                 // Only errors of Error severity are collected, so warnings never stop
                 // deserialization.
                 if(errorHandler.HasError) { throw new Exception(errorHandler.Message); }

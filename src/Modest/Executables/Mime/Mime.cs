@@ -620,8 +620,8 @@ namespace Modest.Executables.Mime
         public dynamic GetToolsetVersion()
         {
             var authors = "Alex Example, Blake Sample, Casey Placeholder, Dana Demo, Eli Testperson, Frankie Mockname, Gale Dummyname";
-            var vioNextToLast = authors.LastIndexOf(',');
-            authors = authors.Substring(0, vioNextToLast) + " and" + authors.Substring(vioNextToLast + 1);
+            var lastComma = authors.LastIndexOf(',');
+            authors = authors.Substring(0, lastComma) + " and" + authors.Substring(lastComma + 1);
 
             return new
             {

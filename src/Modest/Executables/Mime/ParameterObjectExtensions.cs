@@ -208,16 +208,16 @@ namespace Modest.Executables.Mime
 					var type = obj.GetType();
 					// The wire data carries only "Enum", so the concrete enum type is read back
 					// from the property named by key.
-					var ptyp = type.GetProperty((string)v.key).PropertyType;
+					var propertyType = type.GetProperty((string)v.key).PropertyType;
 
 					if (v.value is decimal) {
-						newValue = Enum.ToObject(ptyp, (ulong)v.value);
+						newValue = Enum.ToObject(propertyType, (ulong)v.value);
 					} else {
-						System.UInt64 temp;
-						if (!ptyp.IsEnum || !UInt64.TryParse(value, out temp)) {
+						System.UInt64 number;
+						if (!propertyType.IsEnum || !UInt64.TryParse(value, out number)) {
 							throw new InvalidOperationException();
 						}
-						newValue = Enum.ToObject(ptyp, temp);
+						newValue = Enum.ToObject(propertyType, number);
 					}
 				} else {
 					// Only the type names listed above are accepted. Any other name, including

@@ -164,11 +164,11 @@ namespace Modest.Executables.Mime
 					if (File.Exists(electronZip))
 						File.Delete(electronZip);
 
-					var wait = "Downloading runtime environment";
+					var step = "Downloading runtime environment";
 					if (operatingSystem != OperatingSystem.Windows)
 					{
 						Console.Error.WriteLine("Configuring mime:");
-						Console.Error.WriteLine("- " + wait + " (electron-" + CurrentElectronVersion + "-" + platform + ") from " + uri.Host + "...");
+						Console.Error.WriteLine("- " + step + " (electron-" + CurrentElectronVersion + "-" + platform + ") from " + uri.Host + "...");
 					}
 					else
 					{
@@ -177,28 +177,28 @@ namespace Modest.Executables.Mime
 						dialog = new ProgressDialogs.ProgressDialog { Title = "mime", AutoClose = false, CancelButton = true, ShowTimeRemaining = false, Marquee = true };
 						dialog.Show();
 						dialog.Line1 = "Configuring mime";
-						dialog.Line2 = wait + "...";
+						dialog.Line2 = step + "...";
 						dialog.Line3 = "Version: electron-" + CurrentElectronVersion + "-" + platform + ", source: " + uri.Host;
 					}
 
 					using (var webClient = new WebClient())
 						webClient.DownloadFile(uri, electronZip);
 
-					wait = "Unpacking runtime environment";
+					step = "Unpacking runtime environment";
 					if (operatingSystem != OperatingSystem.Windows)
-						Console.Error.WriteLine("- " + wait + " (electron-" + CurrentElectronVersion + "-" + platform + ")...");
+						Console.Error.WriteLine("- " + step + " (electron-" + CurrentElectronVersion + "-" + platform + ")...");
 					else
-						dialog.Line2 = wait + "...";
+						dialog.Line2 = step + "...";
 
 					Directory.CreateDirectory(electron);
 
 					if (operatingSystem == OperatingSystem.Mac)
 					{
 						// On Mac, ZipFile.ExtractToDirectory will choke on symlinks, so we use unzip instead
-						var startInfo1 = new ProcessStartInfo("unzip", "-o " + QuoteShellArgument(electronZip) + " -d " + QuoteShellArgument(electron)) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
-						startInfo1.RedirectStandardOutput = true;
-						startInfo1.RedirectStandardError = true;
-						using (var unzip = Process.Start(startInfo1))
+						var startInfo = new ProcessStartInfo("unzip", "-o " + QuoteShellArgument(electronZip) + " -d " + QuoteShellArgument(electron)) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
+						startInfo.RedirectStandardOutput = true;
+						startInfo.RedirectStandardError = true;
+						using (var unzip = Process.Start(startInfo))
 						{
 							// Both streams are read asynchronously so a full output pipe cannot
 							// stall unzip before WaitForExit returns.
@@ -218,8 +218,8 @@ namespace Modest.Executables.Mime
 					// binary is marked executable explicitly.
 					if (operatingSystem != OperatingSystem.Windows)
 					{
-						var startInfo1 = new ProcessStartInfo("chmod", "+x " + QuoteShellArgument(Path.Combine(electron, operatingSystem == OperatingSystem.Mac ? "Electron.app/Contents/MacOS/Electron" : "electron"))) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
-						using (var chmod = Process.Start(startInfo1))
+						var startInfo = new ProcessStartInfo("chmod", "+x " + QuoteShellArgument(Path.Combine(electron, operatingSystem == OperatingSystem.Mac ? "Electron.app/Contents/MacOS/Electron" : "electron"))) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
+						using (var chmod = Process.Start(startInfo))
 						{
 							chmod.WaitForExit();
 						}
@@ -230,9 +230,9 @@ namespace Modest.Executables.Mime
 							// stock icon and plist and still starts the app.
 							try
 							{
-								var current = Path.Combine(electron, "Electron.app/Contents/Resources/atom.icns");
+								var icon = Path.Combine(electron, "Electron.app/Contents/Resources/atom.icns");
 								File.Copy(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "modest-icon.icns"),
-									current,
+									icon,
 									true
 								);
 

@@ -23,8 +23,8 @@ namespace Modest.Executables.Mime
 			var modes = new LinkedList<StringBuilder>();
 			// Mode 0 is the top level, with no end pattern and no parent (-1).
 			BuildModes(modes, syntaxInformation, SyntaxCategory.None, null, SyntaxCategory.None, -1);
-			foreach (var c in modes)
-				innerCode.Append(c.ToString());
+			foreach (var mode in modes)
+				innerCode.Append(mode.ToString());
 
 			innerCode.AppendLine("} }; });");
 			innerCode.Append("CodeMirror.defineMIME(\"text/x-").Append(name).Append("\", \"").Append(name).AppendLine("\");");

@@ -475,10 +475,10 @@ namespace Modest.Executables.Mime
 						catch { }
 					}
 
-					int directivePos2 = segment.IndexOf("-->", directivePos);
-					if (directivePos2 > 0)
+					int directiveEnd = segment.IndexOf("-->", directivePos);
+					if (directiveEnd > 0)
 					{
-						sw.Write(segment.Substring(directivePos2 + 3));
+						sw.Write(segment.Substring(directiveEnd + 3));
 					}
 				}
 			}
