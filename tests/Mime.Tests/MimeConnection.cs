@@ -41,7 +41,7 @@ namespace Mime.Tests
 			var websocket = new WebSocketServer(new IPEndPoint(IPAddress.Loopback, 0), 134217728, 1024);
 			websocket.Connected += (source, e) => (Server = new MimeServer()).HandleClient(e.Client);
 			websocket.Start();
-			Port = ((SocketServer)websocket).LocalEndpoint.Port;
+			Port = websocket.LocalEndpoint.Port;
 			return manager;
 		}
 

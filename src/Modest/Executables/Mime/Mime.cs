@@ -477,12 +477,10 @@ namespace Modest.Executables.Mime
             if (!result.success)
                 return result;
 
-            var success = true;
-
             var id = new Guid(panelState.id);
             return new
             {
-                success = success,
+                success = true,
                 refresh = GetPanelInfo(panels[id])
             };
         }

@@ -306,7 +306,7 @@ namespace Modest.Executables.Mime
 					throw new NotImplementedException();
 			}
 			if(result != null)
-				client.SendMessage(JsonSerializer.Serialize(new { cmd = "ajax", url, data = (object)result }), 0);
+				client.SendMessage(JsonSerializer.Serialize(new { cmd = "ajax", url, data = result }), 0);
 		}
 
 		private void OnClosed()

@@ -74,11 +74,11 @@ namespace Modest.Executables.Mime
 			}
 
 			if (typeof(FileInfo).IsAssignableFrom(type)) {
-				return Pair.Create<object, object>((FileInfo)obj == null ? null : ((FileInfo)obj).FullName, new { Type = prefix + "FileInfo" });
+				return Pair.Create<object, object>(obj == null ? null : ((FileInfo)obj).FullName, new { Type = prefix + "FileInfo" });
 			}
 
 			if (typeof(DirectoryInfo).IsAssignableFrom(type)) {
-				return Pair.Create<object, object>((DirectoryInfo)obj == null ? null : ((DirectoryInfo)obj).FullName, new { Type = prefix + "DirectoryInfo" });
+				return Pair.Create<object, object>(obj == null ? null : ((DirectoryInfo)obj).FullName, new { Type = prefix + "DirectoryInfo" });
 			}
 
 			if (typeof(bool).IsAssignableFrom(type)) {
@@ -109,7 +109,7 @@ namespace Modest.Executables.Mime
 			string result = string.Empty;
 			// Edits go to a clone so that a failed validation leaves the live object untouched.
 			// Load copies the clone back only when it reports no errors.
-			var obj = (IParameterObject)((ICloneable)paramObj).Clone();
+			var obj = (IParameterObject)paramObj.Clone();
 
 			foreach (dynamic v in settings) {
 				string value = v.value as string;
@@ -234,7 +234,7 @@ namespace Modest.Executables.Mime
 				}
 			}
 
-			string errors = ((IDataErrorInfo)obj).Error;
+			string errors = obj.Error;
 			if (string.IsNullOrEmpty(errors)) {
 				paramObj.Load(obj);
 			} else {

@@ -328,16 +328,15 @@ namespace Modest.Executables.Mime
 				try
 				{
 					Process process = null;
-					var startInfoFileName = electron.Item1;
 					var startInfoArgs = electron.Item2;
 
 					// The prefix already ends with a space on Mac and is empty elsewhere, so the
 					// App path follows directly, quoted since it may hold spaces.
-					startInfoArgs += "\"" + Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "App") + "\" --port=" + ((SocketServer)websocket).LocalEndpoint.Port.ToString(CultureInfo.InvariantCulture);
+					startInfoArgs += "\"" + Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "App") + "\" --port=" + websocket.LocalEndpoint.Port.ToString(CultureInfo.InvariantCulture);
 
 					try
 					{
-						process = Process.Start(new ProcessStartInfo(startInfoFileName, startInfoArgs) { UseShellExecute = false });
+						process = Process.Start(new ProcessStartInfo(electron.Item1, startInfoArgs) { UseShellExecute = false });
 					}
 					catch (Exception ex)
 					{
@@ -350,7 +349,7 @@ namespace Modest.Executables.Mime
 				{
 					// Shutdown order: wait for the server's clients to finish, then stop the
 					// listener, close the manager and finally await the server task.
-					mimeServer.WaitForExit(-1);
+					mimeServer.WaitForExit(System.Threading.Timeout.Infinite);
 					websocket.Stop();
 					manager.Close();
 					websocketTask.Wait();
