@@ -110,14 +110,4 @@ namespace Modest.Modularity
 
 		public string Extension { get; }
 	}
-
-	/// <summary>
-	/// The text writer that results are written to.
-	/// </summary>
-	public sealed class StringBuilderTextStream : StringWriter
-	{
-		public StringBuilderTextStream(System.Text.StringBuilder builder) : base(builder, System.Globalization.CultureInfo.InvariantCulture)
-		{
-		}
-	}
 }

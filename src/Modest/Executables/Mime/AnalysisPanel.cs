@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
@@ -352,7 +353,7 @@ namespace Modest.Executables.Mime
         public static string ToDynamic(this IAnalysisResults results)
         {
             var sb = new StringBuilder();
-            results.WriteResults(new StringBuilderTextStream(sb));
+            results.WriteResults(new StringWriter(sb, CultureInfo.InvariantCulture));
             // Adds a trailing line break after the results.
             return sb.AppendLine().ToString();
         }
