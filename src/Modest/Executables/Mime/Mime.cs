@@ -584,10 +584,10 @@ namespace Modest.Executables.Mime
 
             var syntax = inputFormalism.SyntaxInformation.Skip(partIndex).First();
 
-            var cmKey = "input-" + inputFormalismId.ToString().Replace("-", String.Empty) + "-syntax-" + partIndex.ToString(CultureInfo.InvariantCulture);
-            var mode = SyntaxHighlighting.GetSyntaxHighlightingMode(cmKey, syntax);
+            var modeKey = "input-" + inputFormalismId.ToString().Replace("-", String.Empty) + "-syntax-" + partIndex.ToString(CultureInfo.InvariantCulture);
+            var mode = SyntaxHighlighting.GetSyntaxHighlightingMode(modeKey, syntax);
 
-            return new { success = true, modeKey = cmKey, mode = mode };
+            return new { success = true, modeKey = modeKey, mode = mode };
         }
 
         public dynamic GetFileText(string fileName)
